@@ -55,7 +55,7 @@ public class ChatRelay : IDisposable
         new Thread(() => Serve(tcp)) { IsBackground = true }.Start();
       }
     }
-    catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { }
+    catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException) { }
   }
 
   void Serve(TcpClient tcp)

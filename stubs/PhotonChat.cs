@@ -96,8 +96,9 @@ namespace ExitGames.Client.Photon.Chat
           arrived.Enqueue(() => { if (tcp == connection) Dispatch(frame); });
         }
       }
-      catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
+      catch (Exception e)
       {
+        // A refused, lost or replaced connection ends here, whatever the socket threw.
         error = e.Message;
       }
       arrived.Enqueue(() =>
