@@ -15,7 +15,7 @@ namespace Photon
   }
 }
 
-public enum MatchmakingMode { FillRoom, SerialMatching, RandomMatching }
+public enum MatchmakingMode { SerialMatching }
 
 public class PhotonPlayer
 {
@@ -71,7 +71,7 @@ public static class PhotonNetwork
 
 namespace ExitGames.Client.Photon
 {
-  public enum DebugLevel { OFF, ERROR, WARNING, INFO, ALL }
+  public enum DebugLevel { ERROR }
 
   public static class SupportClass
   {

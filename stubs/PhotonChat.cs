@@ -23,7 +23,7 @@ namespace ExitGames.Client.Photon.Chat
     void OnStatusUpdate(string user, int status, bool gotMessage, object message);
   }
 
-  public enum ChatState { Uninitialized, Connecting, Connected, Disconnected }
+  public enum ChatState { Connecting, Connected, Disconnected }
 
   public static class ChatUserStatus
   {
@@ -48,11 +48,11 @@ namespace ExitGames.Client.Photon.Chat
     readonly ConcurrentQueue<Action> arrived = new ConcurrentQueue<Action>();
     readonly object sendLock = new object();
     TcpClient connection;
+    string userId;
     StreamWriter writer;
 
     public ChatClient(IChatClientListener listener) { this.listener = listener; }
 
-    public string UserId { get; private set; }
     public bool CanChat { get; private set; }
     public readonly HashSet<string> PublicChannels = new HashSet<string>();
 
@@ -65,7 +65,7 @@ namespace ExitGames.Client.Photon.Chat
         connection = new TcpClient();
         writer = null;
       }
-      UserId = userId;
+      this.userId = userId;
       CanChat = false;
       PublicChannels.Clear();
       var tcp = connection;
@@ -87,7 +87,7 @@ namespace ExitGames.Client.Photon.Chat
             return;
           writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true };
         }
-        Send(new ChatFrame { op = "hello", user = UserId });
+        Send(new ChatFrame { op = "hello", user = userId });
         var reader = new StreamReader(tcp.GetStream());
         string line;
         while ((line = reader.ReadLine()) != null)
