@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -17,11 +16,9 @@ public class GameLobbyMenu : MonoBehaviour, IGameLobbyListener
 
   // The lobby shown, for the chat field
   string gameLobbyId;
-  readonly List<string> chatLines = new List<string>();
 
   public void OnGameLobbyShow()
   {
-    chatLines.Clear();
     chatText.text = string.Empty;
   }
 
@@ -68,8 +65,8 @@ public class GameLobbyMenu : MonoBehaviour, IGameLobbyListener
 
   public void OnGameLobbyChatMessage(string senderName, string message, bool fromMe)
   {
-    chatLines.Add((fromMe ? "(me) " : string.Empty) + senderName + ": " + message);
-    chatText.text = string.Join("\n", chatLines);
+    string line = (fromMe ? "(me) " : string.Empty) + senderName + ": " + message;
+    chatText.text = string.IsNullOrEmpty(chatText.text) ? line : chatText.text + "\n" + line;
   }
 
   // The chat field: sends the text to the lobby's channel.

@@ -182,7 +182,7 @@ namespace ExitGames.Client.Photon.Chat
           return false;
         try
         {
-          writer.WriteLine(JsonConvert.SerializeObject(frame, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
+          writer.WriteLine(JsonConvert.SerializeObject(frame));
           return true;
         }
         catch (Exception e) when (e is IOException || e is ObjectDisposedException)
