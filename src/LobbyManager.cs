@@ -838,31 +838,35 @@ public class LobbyManager : Photon.PunBehaviour, IChatClientListener
     // Configure the lobby message and send it out
     public bool SendUpdateMessage(bool remove = false, string gameName = null, bool setInviteOnly = false, bool setBotsOnly = false)
     {
-      // The status object is reused on every send, so each call overwrites every field, including
-      // resetting the one-shot set flags and remove.
-      status.gameName = gameName;
-      status.id = id;
-      status.capacity = capacity;
-      if (status.playerInfo == null)
-        status.playerInfo = new PlayerInfo();
-      status.playerInfo.id = friendId;
-      status.playerInfo.name = PhotonNetwork.player.NickName;
-      status.playerInfo.headId = headId;
-      status.playerInfo.clothingIds = clothingIds;
-      status.playerInfo.ready = ready;
-      status.playerInfo.away = away;
-      status.playerInfo.remove = remove;
-      status.setInviteOnly = setInviteOnly;
-      status.setBotsOnly = setBotsOnly;
-      status.inviteOnly = inviteOnly;
-      status.botsOnly = botsOnly;
-      // Background sends from the pause thread must not touch Time.time, so only a main-thread
-      // send moves the next heartbeat back. mainThread is set in OnApplicationPause.
-      if (System.Threading.Thread.CurrentThread == LobbyManager.mainThread)
+      // The pause thread and the main thread may both send; the lock keeps each message whole.
+      lock (status)
       {
-        nextPeriodicUpdate = Time.time + updatePeriod;
+        // The status object is reused on every send, so each call overwrites every field, including
+        // resetting the one-shot set flags and remove.
+        status.gameName = gameName;
+        status.id = id;
+        status.capacity = capacity;
+        if (status.playerInfo == null)
+          status.playerInfo = new PlayerInfo();
+        status.playerInfo.id = friendId;
+        status.playerInfo.name = PhotonNetwork.player.NickName;
+        status.playerInfo.headId = headId;
+        status.playerInfo.clothingIds = clothingIds;
+        status.playerInfo.ready = ready;
+        status.playerInfo.away = away;
+        status.playerInfo.remove = remove;
+        status.setInviteOnly = setInviteOnly;
+        status.setBotsOnly = setBotsOnly;
+        status.inviteOnly = inviteOnly;
+        status.botsOnly = botsOnly;
+        // Background sends from the pause thread must not touch Time.time, so only a main-thread
+        // send moves the next heartbeat back. mainThread is set in OnApplicationPause.
+        if (System.Threading.Thread.CurrentThread == LobbyManager.mainThread)
+        {
+          nextPeriodicUpdate = Time.time + updatePeriod;
+        }
+        return NetworkManagerWiz.Instance().PublishMessage(id, JsonUtility.ToJson(status));
       }
-      return NetworkManagerWiz.Instance().PublishMessage(id, JsonUtility.ToJson(status));
     }
 
     // Toggle whether or not the lobby is invite only
@@ -952,11 +956,13 @@ public class LobbyManager : Photon.PunBehaviour, IChatClientListener
   static System.Threading.Thread mainThread;
   bool DoBackgroundUpdate()
   {
-    if (LobbyManager.timerToStopUpdatesInBackground != null && currentGameLobby != null)
+    // Read once: the main thread may leave the lobby meanwhile.
+    GameLobby gameLobby = currentGameLobby;
+    if (LobbyManager.timerToStopUpdatesInBackground != null && gameLobby != null)
     {
       // Timeout after 30 seconds
       if (LobbyManager.timerToStopUpdatesInBackground.ElapsedMilliseconds < 30000)
-        return currentGameLobby.SendUpdateMessage();
+        return gameLobby.SendUpdateMessage();
       timedOut = true;
     }
     // Returning false ends the background calls.
