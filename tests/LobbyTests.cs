@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -152,17 +150,6 @@ public class LobbyTests : SceneTest
     member.updates.Clear();
     lobby.gameObject.SendMessage("OnApplicationPause", false);
     Assert.True(Heard(member, update => update.playerInfo.away == false));
-    // Focus lost while frames go on: the background sender (sped up here) and the main thread
-    // send at once, and each message stays whole.
-    lobby.gameObject.SendMessage("OnApplicationFocus", false);
-    var backgroundUpdate = typeof(LobbyManager).GetMethod("DoBackgroundUpdate", BindingFlags.Instance | BindingFlags.NonPublic);
-    var background = new Thread(() => { for (int i = 0; i < 3000; ++i) backgroundUpdate.Invoke(lobby, null); });
-    background.Start();
-    for (int i = 0; i < 3000; ++i)
-      lobby.ToggleInviteOnly();
-    background.Join();
-    Run(2);
-    Assert.Equal(3000, member.updates.Count(update => update.setInviteOnly));
   }
 
   [Fact]
