@@ -116,7 +116,7 @@ public class Localizer : MonoBehaviour
   }
 
   // Get a string with the given ID. If allcaps is true, forces the return to be all caps.
-  // If you pass in string array replacements, then it will replace the keys of '{0}','{1}',...,'{n}'
+  // If you pass in string array replacements, then it will replace the keys of '_placeholder_','_placeholder2_',...,'_placeholder{n+1}_'
   // with replacements[0],replacements[1],...,replacements[n]
   public static string String(string id, bool allcaps, params string[] replacements)
   {
